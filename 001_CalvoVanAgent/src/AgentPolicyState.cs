@@ -1,0 +1,6 @@
+namespace CalvoVan.Agent;
+
+public sealed record AgentPolicyState(
+    string Version,
+    string Checksum,
+    DateTimeOffset UpdatedAtUtc);

@@ -1,0 +1,3 @@
+namespace CalvoVan.Console.ViewModels;
+
+public sealed record ConsoleUpdateStatus(string CurrentVersion, string LatestAvailable, bool UpdateAvailable);

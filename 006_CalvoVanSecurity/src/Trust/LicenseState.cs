@@ -1,0 +1,12 @@
+namespace CalvoVan.Security.Trust;
+
+public enum LicenseState
+{
+    Missing,
+    Invalid,
+    NotYetValid,
+    Valid,
+    ExpiringSoon,
+    Grace,
+    Expired
+}
