@@ -12,7 +12,7 @@ public enum MessageType
     AgentHealth = 07,
     DiagnosticResult = 08,
     CaptureStatus = 09,
-    PolicyApplied = 10,
+    PolicyAck = 10,
     BackfillBatch = 11,
     HelloAck = 101,
     Ack = 102,
@@ -32,7 +32,8 @@ public enum Severity { None, Info, Warning, Critical }
 public enum PolicyAction { MonitorOnly, AlertOnly, Allow, Block, LimitBandwidth, SetPriority }
 public enum NetworkInterfaceKind { Unknown, Ethernet, Wifi, Vpn, Loopback, Virtual }
 public enum InternetState { Unknown, Offline, Online, Limited, CaptivePortal }
-public enum CommandState { Accepted, Rejected, Running, Succeeded, Failed, Expired }
+public enum CommandState { Accepted, Rejected, Running, Succeeded, Failed, Expired, Pending }
+public enum TransportProtocol { Unknown, Tcp, Udp, Icmp }
 public enum NetworkEventType
 {
     InterfaceUp,

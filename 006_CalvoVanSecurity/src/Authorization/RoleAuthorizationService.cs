@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CalvoVan.Core.Abstractions.Security;
 using CalvoVan.Core.Enums;
 
 namespace CalvoVan.Security.Authorization;

@@ -22,9 +22,9 @@ public sealed class PolicyEvaluator
                 return new(false, PolicyAction.Allow, $"Condition failed: {condition.Field}.", false, false, false);
 
         return new(true, policy.Action, $"Policy '{policy.Name}' matched.",
-            policy.Action == PolicyAction.SimulateBlock,
-            policy.Action == PolicyAction.SimulateLimit,
-            policy.Action == PolicyAction.Alert);
+            policy.Action == PolicyAction.Block,
+            policy.Action == PolicyAction.LimitBandwidth,
+            policy.Action == PolicyAction.AlertOnly);
     }
 
     private static bool Matches(PolicyCondition condition, Flow flow)

@@ -2,27 +2,6 @@ using CalvoVan.Core.Models;
 
 namespace CalvoVan.Storage.Analysis;
 
-public sealed record MomentSnapshot(DateTimeOffset At, int ActiveFlows,
-    IReadOnlyList<AppActivity> Apps, IReadOnlyList<string> TopDestinations);
-
-public sealed record AppActivity(string App, int Flows, int Destinations,
-    long BytesSent, long BytesReceived)
-{
-    public long TotalBytes => BytesSent + BytesReceived;
-}
-
-public sealed record PeriodDiff(
-    IReadOnlyList<string> AppsAdded, IReadOnlyList<string> AppsRemoved,
-    IReadOnlyList<NewDestination> NewDestinations,
-    IReadOnlyList<NewDestination> GoneDestinations,
-    IReadOnlyList<AppChange> AppChanges);
-
-public sealed record NewDestination(string Destination, IReadOnlyList<string> ByApps);
-
-/// <summary>BytesBefore/After are total sent+received in the period (what was stored).</summary>
-public sealed record AppChange(string App, long BytesBefore, long BytesAfter,
-    int FlowsBefore, int FlowsAfter);
-
 /// <summary>
 /// Replays the recorded flow ledger into a timeline. Flows carry start/end
 /// spans, so "what was running at time T" is a window query rather than

@@ -30,8 +30,8 @@ public sealed record AppChange(
 
 /// <summary>What appeared and disappeared between two periods.</summary>
 public sealed record PeriodDiff(
-    IReadOnlyList<string> NewApps,
-    IReadOnlyList<string> GoneApps,
+    IReadOnlyList<string> AppsAdded,
+    IReadOnlyList<string> AppsRemoved,
     IReadOnlyList<NewDestination> NewDestinations,
     IReadOnlyList<NewDestination> GoneDestinations,
-    IReadOnlyList<AppChange> Changes);
+    IReadOnlyList<AppChange> AppChanges);
