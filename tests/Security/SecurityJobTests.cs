@@ -80,7 +80,7 @@ public class SecurityJobTests
             LocalIp = "127.0.0.1", LocalPort = 50000, RemoteIp = "127.0.0.2", RemotePort = 443,
             Transport = TransportProtocol.Tcp, ProcessName = "chrome.exe", RemoteDomain = "video.example", State = FlowState.Active,
         };
-        var policy = new Policy
+        var policy = new CalvoVan.Core.Models.Policy
         {
             PolicyId = Guid.NewGuid(), Version = 1, Name = "No video", Action = PolicyAction.Block,
             Conditions = [new() { Field = "process_name", Operator = "starts_with", Value = "CHROME" },
