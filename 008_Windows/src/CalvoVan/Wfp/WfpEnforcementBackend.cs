@@ -66,12 +66,12 @@ public sealed class WfpEnforcementBackend : IEnforcementBackend, IDisposable
                     if (_persistent)
                     {
                         using var session = _open(false);
-                        var r = session.Apply(compiled.Filters, replaceExisting: true);
+                        var r = session.Apply(compiled.Filters, persistent: true);
                         return Success(compiled, preview, r);
                     }
 
                     _session ??= _open(true);
-                    var applied = _session.Apply(compiled.Filters, replaceExisting: false);
+                    var applied = _session.Apply(compiled.Filters, persistent: false);
                     RefreshEvents(_session);
                     return Success(compiled, preview, applied);
                 }

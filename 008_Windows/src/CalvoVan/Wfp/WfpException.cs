@@ -5,6 +5,14 @@ public sealed class WfpException : Exception
     public string Api { get; }
     public uint Code { get; }
 
+    /// <summary>A failure of the WFP (or Win32) call <paramref name="api"/> with the returned <paramref name="code"/>.</summary>
+    public WfpException(string api, uint code)
+        : base($"{api} failed: {Describe(code)} (0x{code:X8}).")
+    {
+        Api = api;
+        Code = code;
+    }
+
     public bool IsAccessDenied => Code is 5 or 0x80070005u;
 
     public static string Describe(uint code) => code switch

@@ -1,3 +1,5 @@
+using global::Windows.Win32.Foundation;
+
 namespace Windows.Win32.Security;
 
 [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.335+0eeee97a70.RR")]

@@ -3,7 +3,7 @@ using System.CodeDom.Compiler;
 namespace Windows.Win32.NetworkManagement.WindowsFilteringPlatform
 {
     [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.335+0eeee97a70.RR")]
-    [System.Flags]
+    [global::System.Flags]
     internal enum FWPM_FILTER_FLAGS : uint
     {
         FWPM_FILTER_FLAG_NONE = 0x00000000,
