@@ -19,7 +19,7 @@ public sealed class DnsLookupService : ICollector<DnsLookupResult>
         var entries = new List<DnsLookupEntry>();
         try
         {
-            var addresses = await Dns.GetHostEntryAsync(host, cancellationToken).ConfigureAwait(false);
+            var addresses = await System.Net.Dns.GetHostEntryAsync(host, cancellationToken).ConfigureAwait(false);
             foreach (var address in addresses.AddressList)
             {
                 // IPv6 addresses become Aaaa and every other family is labelled A. Name holds the

@@ -24,6 +24,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
     private readonly PingService _ping;
     private readonly DnsLookupService _dns;
     private readonly InternetStateService _internet;
+    private readonly NetworkDoctorProbes _probes = new();
 
     /// <summary>
     /// Creates its own service instances. The other constructor takes them from the caller, so a
@@ -37,12 +38,13 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
         _internet = new InternetStateService();
     }
 
-    public NetworkDoctor(NetworkAdapterService adapters, PingService ping, DnsLookupService dns, InternetStateService internet)
+    public NetworkDoctor(NetworkAdapterService adapters, PingService ping, DnsLookupService dns, InternetStateService internet, NetworkDoctorProbes? probes = null)
     {
         _adapters = adapters;
         _ping = ping;
         _dns = dns;
         _internet = internet;
+        _probes = probes ?? _probes;
     }
 
     /// <summary>
@@ -136,7 +138,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
             steps.Add(new DoctorStep(4, "Gateway Ping", DoctorStepStatus.Skip, "No gateway to ping."));
             return DoctorStepStatus.Skip;
         }
-        var ping = await _ping.RunAsync(new PingOptionsRequest(gateway, 3, 2000, 32), ct).ConfigureAwait(false);
+        var ping = await _ping.RunAsync(new PingOptionsRequest(_probes.GatewayPingTarget ?? gateway, 3, 2000, 32), ct).ConfigureAwait(false);
         // Any reply counts: loss below 100 percent passes, so 1 received out of 3 sent still
         // passes. A failed ping result or total loss fails.
         if (ping.IsSuccess && ping.Value.LossPercent < 100)
@@ -152,15 +154,15 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
     {
         // Probes resolution with a fixed host. A successful result is not enough on its own: at
         // least one address must come back.
-        var dns = await _dns.RunAsync("example.com", ct).ConfigureAwait(false);
+        var dns = await _dns.RunAsync(_probes.DnsHost, ct).ConfigureAwait(false);
         if (dns.IsSuccess && dns.Value.Entries.Count > 0)
         {
             // Shows at most the first three resolved addresses in the detail text.
             var sample = string.Join(", ", dns.Value.Entries.Select(e => e.Value).Take(3));
-            steps.Add(new DoctorStep(5, "DNS", DoctorStepStatus.Pass, $"example.com resolved in {dns.Value.TotalMs:F0} ms — {sample}"));
+            steps.Add(new DoctorStep(5, "DNS", DoctorStepStatus.Pass, $"{_probes.DnsHost} resolved in {dns.Value.TotalMs:F0} ms — {sample}"));
             return DoctorStepStatus.Pass;
         }
-        steps.Add(new DoctorStep(5, "DNS", DoctorStepStatus.Fail, "Unable to resolve example.com."));
+        steps.Add(new DoctorStep(5, "DNS", DoctorStepStatus.Fail, $"Unable to resolve {_probes.DnsHost}."));
         return DoctorStepStatus.Fail;
     }
 
@@ -216,7 +218,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
             // Creates a new client for each run with a 6-second timeout. A timeout, a connection
             // error or caller cancellation all throw and are recorded in the catch as a Fail step.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
-            var response = await http.GetAsync("https://www.gstatic.com/generate_204", ct).ConfigureAwait(false);
+            var response = await http.GetAsync(_probes.HttpsUrl, ct).ConfigureAwait(false);
             using var httpsResponse = response;
             // Any 2xx or 3xx code passes: the expected 204 passes, while 404 or 500 fails.
             var ok = (int)httpsResponse.StatusCode is >= 200 and < 400;
@@ -235,10 +237,10 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
         // Fail outranks Info: one failing check makes the whole run an Error, whatever the other
         // checks returned.
         if (statuses.Any(s => s == DoctorStepStatus.Fail))
-            return Severity.Error;
+            return Severity.Critical;
         if (statuses.Any(s => s == DoctorStepStatus.Info))
             return Severity.Warning;
-        return Severity.Ok;
+        return Severity.None;
     }
 
     private static string BuildSummary(Severity severity, List<DoctorStep> steps)
@@ -247,7 +249,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
         // order; for example, a failed HTTPS check alone gives "Network problem detected: HTTPS.".
         return severity switch
         {
-            Severity.Ok => "Network looks healthy — all critical checks passed.",
+            Severity.None => "Network looks healthy — all critical checks passed.",
             Severity.Warning => "Network works, some optional checks passed with notes.",
             _ => "Network problem detected: " + string.Join("; ", steps.Where(s => s.Status == DoctorStepStatus.Fail).Select(s => s.Name)) + "."
         };

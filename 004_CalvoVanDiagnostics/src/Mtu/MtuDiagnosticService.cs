@@ -23,7 +23,7 @@ public sealed class MtuDiagnosticService
         {
             try
             {
-                var addresses = await Dns.GetHostAddressesAsync(target, cancellationToken)
+                var addresses = await System.Net.Dns.GetHostAddressesAsync(target, cancellationToken)
                     .ConfigureAwait(false);
                 target = addresses.First().ToString();
             }

@@ -95,7 +95,7 @@ public sealed class PingService : ICollector<PingResult>
 
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, cancellationToken)
+            var addresses = await System.Net.Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, cancellationToken)
                 .ConfigureAwait(false);
             return addresses.FirstOrDefault(IsPingable)?.ToString();
         }

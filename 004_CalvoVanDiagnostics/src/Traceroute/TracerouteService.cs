@@ -27,7 +27,7 @@ public sealed class TracerouteService : ICollector<TracerouteResult>
         var reached = false;
         var stopwatch = Stopwatch.StartNew();
 
-        using var ping = new Ping();
+        using var ping = new global::System.Net.NetworkInformation.Ping();
 
         for (var ttl = 1; ttl <= request.MaxHops && !reached; ttl++)
         {
@@ -88,7 +88,7 @@ public sealed class TracerouteService : ICollector<TracerouteResult>
             return literal.ToString();
         try
         {
-            return (await Dns.GetHostAddressesAsync(host, System.Net.Sockets.AddressFamily.InterNetwork,
+            return (await System.Net.Dns.GetHostAddressesAsync(host, System.Net.Sockets.AddressFamily.InterNetwork,
                 cancellationToken).ConfigureAwait(false)).FirstOrDefault()?.ToString();
         }
         catch (Exception)

@@ -55,8 +55,8 @@ public sealed class VpnChecker
             "VPN adapter active: " + string.Join(", ", vpn.Select(v => v.Name)) + "."));
 
         var vpnNames = vpn.Select(v => v.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var defaultV4 = RouteAnalysis.DefaultRoute(routes, v6: false);
-        var defaultV6 = RouteAnalysis.DefaultRoute(routes, v6: true);
+        var defaultV4 = RouteAnalysis.DefaultRoute(routes, ipv6: false);
+        var defaultV6 = RouteAnalysis.DefaultRoute(routes, ipv6: true);
         var v4Full = defaultV4.Exists && defaultV4.Interface is not null && vpnNames.Contains(defaultV4.Interface);
         var v6Full = defaultV6.Exists && defaultV6.Interface is not null && vpnNames.Contains(defaultV6.Interface);
 
@@ -69,7 +69,7 @@ public sealed class VpnChecker
         }
         else
         {
-            var specific = vpn.SelectMany(v => RouteAnalysis.SpecificPrefixes(routes, v.Name, v6: false)).Distinct().ToList();
+            var specific = vpn.SelectMany(v => RouteAnalysis.SpecificPrefixes(routes, v.Name, ipv6: false)).Distinct().ToList();
             findings.Add(new LeakFinding("Routes", FindingStatus.Warning,
                 "Only part of your IPv4 traffic goes through the VPN (split tunnel).",
                 $"The default route leaves through {defaultV4.Interface ?? "nothing"}. " +
