@@ -9,6 +9,7 @@ using CalvoVan.Agent.Enforcement;
 using CalvoVan.Agent.Commands;
 using CalvoVan.Agent.Tamper;
 using CalvoVan.Agent.Policy;
+using CalvoVan.Core.Enums;
 using CalvoVan.Core.Models;
 using CalvoVan.Core.Results;
 using CalvoVan.Diagnostics.Dns;
@@ -224,7 +225,7 @@ public sealed class Worker(
             {
                 type = "tamper_event",
                 identity.NodeId,
-                tamper.Type,
+                TamperType = tamper.Type,
                 tamper.Description,
                 tamper.DetectedAtUtc,
                 tamper.Critical
@@ -424,7 +425,7 @@ public sealed class Worker(
 
     private async Task ApplyPolicyUpdateAsync(Envelope envelope, CancellationToken cancellationToken)
     {
-        var update = PolicyUpdate.Parser.ParseFrom(envelope.Payload);
+        var update = PolicyUpdate.Parser.ParseFrom(envelope.Payload.Span);
         var ack = await _managedPolicy.ApplyAsync(update.PolicyId, update.Version, update.Checksum,
             update.PolicyJson.Memory, cancellationToken).ConfigureAwait(false);
         if (ack.Applied)
@@ -490,7 +491,7 @@ public sealed class Worker(
             return;
         }
 
-        var request = RunDiagnostic.Parser.ParseFrom(envelope.Payload);
+        var request = RunDiagnostic.Parser.ParseFrom(envelope.Payload.Span);
         var summary = "Unsupported diagnostic.";
         var succeeded = false;
         try

@@ -57,6 +57,59 @@ public sealed class AgentCaptureService : IDisposable
     }
 
     /// <summary>
+    /// Starts a capture from "seconds=…;megabytes=…;selected_pcap_mode=headers-only|full" within
+    /// <see cref="MaxSeconds"/> and <see cref="MaxMegabytes"/>: headers only unless this agent
+    /// allows full packets, one capture at a time. Says what started, or why nothing did.
+    /// </summary>
+    public (bool Success, string Message) Start(string? arguments)
+    {
+        int seconds, megabytes;
+        var args = CommandArgs.Parse(arguments);
+        try
+        {
+            seconds = args.GetInt("seconds", 60, 1, MaxSeconds);
+            megabytes = args.GetInt("megabytes", 10, 1, MaxMegabytes);
+        }
+        catch (ArgumentException ex) { return (false, ex.Message); }
+
+        var mode = args.Get("selected_pcap_mode") ?? "headers-only";
+        var full = string.Equals(mode, "full", StringComparison.OrdinalIgnoreCase);
+        if (!full && !string.Equals(mode, "headers-only", StringComparison.OrdinalIgnoreCase))
+            return (false, "'selected_pcap_mode' must be headers-only or full.");
+        if (full && !_allowFullPackets)
+            return (false, "Full-packet capture is not allowed on this agent; use headers-only.");
+
+        lock (_gate)
+        {
+            if (_session is not null) return (false, "A capture is already running; stop it first.");
+            var now = _clock();
+            Directory.CreateDirectory(_directory);
+            var path = Path.Combine(_directory, $"capture-{now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.pcap");
+            var session = new CaptureSession(path, TimeSpan.FromSeconds(seconds), megabytes * 1024L * 1024L,
+                full ? ushort.MaxValue : HeadersOnlySnap, now);
+            try
+            {
+                _feed = _feedFactory(_localAddress());
+                session.Begin(now);
+                _session = session;
+                _feed.Start(session.Record, ex => OnFeedError(session, ex));
+            }
+            catch (Exception ex)
+            {
+                session.Fail(ex.Message, now);
+                _feed?.Dispose();
+                _feed = null;
+                _session = null;
+                File.Delete(path);
+                return (false, $"The capture could not start: {ex.Message}");
+            }
+
+            return (true, $"Capture started: {path}, for up to {seconds} s or {megabytes} MB, " +
+                          (full ? "full packets." : $"headers only ({HeadersOnlySnap} bytes of each packet)."));
+        }
+    }
+
+    /// <summary>
     /// Stops a running capture and reports what was written and its SHA-256,
     /// or — with nothing running — the outcome of the most recent capture
     /// (stopped, finished by duration or size, or lost with its channel).

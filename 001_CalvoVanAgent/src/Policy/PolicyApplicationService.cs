@@ -85,8 +85,8 @@ public sealed class PolicyApplicationService
                 Matched: false,
                 Action: CalvoVan.Core.Enums.PolicyAction.Allow,
                 Reason: "No active policy.",
-                QuotaExceeded: false,
-                EmergencyLockdown: false,
-                AdminChangeRequired: false);
+                WouldBlock: false,
+                WouldLimit: false,
+                WouldAlert: false);
     }
 }
