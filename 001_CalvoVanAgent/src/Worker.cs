@@ -534,7 +534,7 @@ public sealed class Worker(
                     summary = "Active policy version " + _activePolicyVersion + ".";
                     break;
                 case "collect_support_bundle":
-                    succeeded = true; summary = $"Agent {typeof(Worker).Assembly.GetName().Version}; OS {Environment.OSVersion}; host {Environment.MachineName}; policy {_activePolicyVersion}; buffer {Path.Combine(AppContext.BaseDirectory, "agent-buffer.db")}.";
+                    succeeded = true; summary = $"Agent {typeof(Worker).Assembly.GetName().Version}; OS {Environment.OSVersion}; host {Environment.MachineName}; policy {_activePolicyVersion}; buffer {Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CalvoVan", "Agent", "agent-buffer.db")}.";
                     break;
                 case "start_capture":
                     (succeeded, summary) = _capture.Start(request.Target);

@@ -232,7 +232,7 @@ public sealed class ServerState(string apiKey)
             string Text(string property) => root.TryGetProperty(property, out var value) ? value.ToString() : string.Empty;
             var critical = root.TryGetProperty("Critical", out var flag) && flag.ValueKind == JsonValueKind.True;
             var detected = DateTimeOffset.TryParse(Text("DetectedAtUtc"), out var at) ? at : DateTimeOffset.UtcNow;
-            Add(new SecurityAlert(Guid.NewGuid(), "Tamper", critical ? "critical" : "high", nodeId, string.Empty, $"{Text("Type")}: {Text("Description")}", detected));
+            Add(new SecurityAlert(Guid.NewGuid(), "Tamper", critical ? "critical" : "high", nodeId, string.Empty, $"{Text("TamperType")}: {Text("Description")}", detected));
         }
         catch (JsonException)
         {

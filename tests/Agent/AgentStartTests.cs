@@ -7,6 +7,7 @@ using CalvoVan.Storage.Repositories;
 
 namespace CalvoVan.Tests.Agent;
 
+[Collection("Agent process")] // shares the agent's build output and settings file with tests/EndToEnd
 public class AgentStartTests
 {
     [DllImport("libc", SetLastError = true)]
