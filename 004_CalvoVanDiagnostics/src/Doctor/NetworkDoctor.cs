@@ -77,7 +77,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
         var httpsStatus = await AddHttpsStepAsync(steps, cancellationToken).ConfigureAwait(false);
 
         // Skip from the gateway ping does not raise severity by itself. It only occurs when the
-        // gateway step has already failed, and that failure already makes the run an Error.
+        // gateway step has already failed, and that failure already makes the run Critical.
         var severity = ComputeSeverity(adapterStatus, localIpStatus, gatewayStatus, gatewayPingStatus, dnsStatus, publicIpStatus, ipv4InternetStatus, httpsStatus);
         var summary = BuildSummary(severity, steps);
 
@@ -234,7 +234,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
 
     private static Severity ComputeSeverity(params DoctorStepStatus[] statuses)
     {
-        // Fail outranks Info: one failing check makes the whole run an Error, whatever the other
+        // Fail outranks Info: one failing check makes the whole run Critical, whatever the other
         // checks returned.
         if (statuses.Any(s => s == DoctorStepStatus.Fail))
             return Severity.Critical;
@@ -245,7 +245,7 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
 
     private static string BuildSummary(Severity severity, List<DoctorStep> steps)
     {
-        // Only the Error text is built from the steps. It lists the names of failed steps in step
+        // Only the Critical text is built from the steps. It lists the names of failed steps in step
         // order; for example, a failed HTTPS check alone gives "Network problem detected: HTTPS.".
         return severity switch
         {
