@@ -134,6 +134,12 @@ public sealed class Worker(
         }
         finally
         {
+            if (_capture.IsRunning)
+            {
+                _logger.LogInformation("Capture stopped with the agent: {Summary}", _capture.Stop().Message);
+            }
+
+            _capture.Dispose();
             if (_transport is not null)
             {
                 await _transport.DisposeAsync().ConfigureAwait(false);

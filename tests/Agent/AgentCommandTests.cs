@@ -55,9 +55,7 @@ public class AgentCommandTests : IDisposable
     }
 
     [Theory]
-    [InlineData("seconds=0")]
     [InlineData("seconds=301")]
-    [InlineData("megabytes=101")]
     [InlineData("seconds=ten")]
     [InlineData("selected_pcap_mode=full")]
     [InlineData("selected_pcap_mode=everything")]

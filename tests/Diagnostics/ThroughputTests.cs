@@ -19,6 +19,7 @@ public class ThroughputTests
 
         var refused = await ThroughputClient.RunAsync("127.0.0.1", server.Port, "wrong-secret", ThroughputDirection.Upload, 1);
         Assert.Null(refused.Result);
+        Assert.Equal("El servidor rechazó la medición (autenticación inválida o cliente duplicado).", refused.Message);
         Assert.True(SpinWait.SpinUntil(() => server.RejectedAuth == 1, 10_000));
         Assert.Throws<ArgumentException>(() => new ThroughputServer(IPAddress.Loopback, 0, "short"));
     }

@@ -160,6 +160,8 @@ internal static class Dictionary
         ["Interface"] = "Интерфейс",
         ["Not connected"] = "Нет подключения",
         ["Connected to Server"] = "Подключено к серверу",
+        ["Connect"] = "Подключить",
+        ["Disconnect"] = "Отключить",
         ["Mock mode: {0}"] = "Демонстрационный режим: {0}",
         ["Submitting command…"] = "Отправка команды…",
         ["Server returned an empty command."] = "Сервер вернул пустую команду.",

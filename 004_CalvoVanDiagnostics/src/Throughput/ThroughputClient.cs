@@ -36,11 +36,13 @@ public static class ThroughputClient
             BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(magic.Length + 1), seconds);
             nonce.CopyTo(header, magic.Length + 5);
             mac.CopyTo(header, header.Length - 32);
+            var rtt = Stopwatch.StartNew();
             await stream.WriteAsync(header, linkedCts.Token).ConfigureAwait(false);
 
             // El servidor envía primero una confirmación para distinguir "rechazado" de "cortado".
             var ack = new byte[1];
             await stream.ReadExactlyAsync(ack, linkedCts.Token).ConfigureAwait(false);
+            rtt.Stop();
             if (ack[0] != 1)
             {
                 return (default, "El servidor rechazó la medición (autenticación inválida o cliente duplicado).");
@@ -82,8 +84,7 @@ public static class ThroughputClient
                 elapsed = sw.Elapsed.TotalSeconds;
             }
 
-            int mbps = ThroughputMath.Mbps(bytes, elapsed);
-            return (new ThroughputResult(direction, bytes, elapsed, mbps), direction == ThroughputDirection.Download ? "Medición de bajada correcta." : "Medición de subida correcta.");
+            return (new ThroughputResult(direction, bytes, elapsed, rtt.Elapsed.TotalMilliseconds), direction == ThroughputDirection.Download ? "Medición de bajada correcta." : "Medición de subida correcta.");
         }
         catch (OperationCanceledException)
         {

@@ -73,6 +73,7 @@ public sealed class ThroughputServer : IDisposable
                 if (!header.AsSpan(0, Magic.Length).SequenceEqual(Magic))
                 {
                     RejectedAuth++;
+                    await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
 
@@ -83,18 +84,21 @@ public sealed class ThroughputServer : IDisposable
                 if (!CryptographicOperations.FixedTimeEquals(expected, header.AsSpan(Magic.Length + 5 + 16)))
                 {
                     RejectedAuth++;
+                    await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
 
                 if (seconds is < 1 or > MaxSeconds || direction is not (0 or 1))
                 {
                     RejectedAuth++;
+                    await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
 
                 if (!await _slots.WaitAsync(0).ConfigureAwait(false))
                 {
                     RejectedBusy++;
+                    await RefuseAsync(stream).ConfigureAwait(false);
                     return; // demasiadas mediciones simultáneas
                 }
 
@@ -125,6 +129,9 @@ public sealed class ThroughputServer : IDisposable
             }
         }
     }
+
+    // Un 0 antes de cerrar permite al cliente distinguir "rechazado" de "cortado".
+    private Task RefuseAsync(Stream stream) => stream.WriteAsync(new byte[] { 0 }, _cts.Token).AsTask();
 
     internal byte[] Mac(byte[] nonce, byte direction, int seconds)
     {
