@@ -11,6 +11,9 @@ using CalvoVan.Network.Adapters;
 
 var logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalvoVan");
 var startupLog = Path.Combine(logDirectory, "agent-startup.log");
+var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+var appDataConfig = Path.Combine(commonAppData, "CalvoVan", "appsettings.json");
+var programFilesConfig = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
 try
 {
@@ -30,10 +33,6 @@ try
     File.AppendAllText(startupLog, "[" + timestamp + "] WindowsService added\n");
 
     // Load config from the shared data folder if present, otherwise from the install directory
-    var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-    var appDataConfig = Path.Combine(commonAppData, "CalvoVan", "appsettings.json");
-    var programFilesConfig = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-
     File.AppendAllText(startupLog, $"[{timestamp}] Checking AppData: {appDataConfig}\n");
     if (File.Exists(appDataConfig))
     {
@@ -85,6 +84,7 @@ catch (PlatformNotSupportedException ex) when (ex.Message.Contains("EventLog"))
     }
 
     var builder = Host.CreateApplicationBuilder(args);
+    builder.Configuration.AddJsonFile(File.Exists(appDataConfig) ? appDataConfig : programFilesConfig, optional: true, reloadOnChange: false);
     builder.Services.AddWindowsService(options =>
     {
         options.ServiceName = "CalvoVanAgent";

@@ -126,6 +126,7 @@ public sealed class Worker(
                 var managedAck = await _managedPolicy.TickAsync(stoppingToken).ConfigureAwait(false);
                 if (managedAck is not null) await SendPolicyAckAsync(managedAck, stoppingToken).ConfigureAwait(false);
                 await FlushPendingAcksAsync(stoppingToken).ConfigureAwait(false);
+                await FlushBackfillAsync(stoppingToken).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
@@ -329,6 +330,7 @@ public sealed class Worker(
             return;
         }
         _connectionFailures = 0;
+        _keyRefusals = 0;
         _nextConnectionAttemptUtc = DateTimeOffset.UtcNow;
 
         var hello = new Hello
@@ -364,7 +366,7 @@ public sealed class Worker(
     }
 
     /// <summary>
-    /// Flushes unacknowledged heartbeat payloads after reconnecting. Successful acknowledgements
+    /// Flushes unacknowledged heartbeat payloads after reconnecting and on each heartbeat. Successful acknowledgements
     /// advance the local cursor so laptops can catch up across reboots and VPN interruptions.
     /// </summary>
     private async Task FlushBackfillAsync(CancellationToken cancellationToken)

@@ -6,6 +6,7 @@ using System.Text.Json;
 using CalvoVan.Agent.Commands;
 using CalvoVan.Network.Capture;
 using CalvoVan.Network.Divert;
+using CalvoVan.Security.Trust;
 
 namespace CalvoVan.Tests.Agent;
 
@@ -113,6 +114,15 @@ public class AgentCommandTests : IDisposable
         Assert.Equal("2.1.0", manifest.Version);
         Assert.Equal(sha, manifest.Sha256);
         Assert.Equal(package, File.ReadAllBytes(manifest.PackagePath));
+
+        // With an update key configured, only a package whose version and digest that key signed is staged.
+        var (privatePem, publicPem) = Signing.GenerateKeyPair();
+        var signedOnly = new UpdateStager(Path.Combine(_folder, "signed"), allowInsecure: true, publicKeyPem: publicPem);
+        Assert.False((await signedOnly.StageAsync($"url={server.Url};sha256={sha};version=2.1.0")).Success);
+        Assert.False(File.Exists(signedOnly.ManifestPath));
+        var signature = Signing.Sign(Signing.UpdateStatement("2.1.0", sha), privatePem);
+        (success, message) = await signedOnly.StageAsync($"url={server.Url};sha256={sha};version=2.1.0;signature={signature}");
+        Assert.True(success, message);
     }
 
     [Theory]

@@ -34,6 +34,9 @@ public sealed class EndToEndTests
             .Any(e => e.GetProperty("NodeId").GetString() == rig.NodeId && e.GetProperty("Destination").GetString() == "127.0.0.45"
                       && e.GetProperty("Port").GetInt32() == ((IPEndPoint)listener.LocalEndpoint).Port)));
         Assert.Equal("local-default", (await rig.GetAsync("/api/v1/nodes"))[0].GetProperty("PolicyVersion").GetString()); // from the heartbeat
+        var connected = DateTimeOffset.UtcNow; // what the agent buffers while connected is backfilled without a reconnection
+        Assert.True(await Rig.WaitAsync(async () => (await rig.GetAsync($"/api/v1/nodes/{rig.NodeId}/backfill")).EnumerateArray()
+            .Any(b => b.GetProperty("CreatedAtUtc").GetDateTimeOffset() > connected), 30), rig.AgentText());
 
         // The server goes away, then comes back with another key: the agent's is refused and counted (back-off: see J5to7).
         rig.StopServer();
@@ -288,7 +291,7 @@ internal sealed class Rig : IAsyncDisposable
         }
         File.WriteAllText(_settings, _originalSettings);
         if (_originalCredentials is not null) File.WriteAllBytes(_credentials, _originalCredentials);
-        else File.Delete(_credentials);
+        else if (File.Exists(_credentials)) File.Delete(_credentials);
         _http.Dispose();
         Directory.Delete(Data, recursive: true);
     }

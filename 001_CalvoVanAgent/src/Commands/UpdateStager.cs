@@ -2,13 +2,15 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
+using CalvoVan.Security.Trust;
 
 namespace CalvoVan.Agent.Commands;
 
 /// <summary>
 /// Downloads the installer package, checks it against the expected SHA-256
-/// and records a pending upgrade manifest. It never runs the package; the
-/// manifest is what each consumer checks before using a staged file.
+/// (and its signature, when an update key is set) and records a pending
+/// upgrade manifest. It never runs the package; the manifest is what each
+/// consumer checks before using a staged file.
 /// </summary>
 public sealed class UpdateStager
 {
@@ -93,6 +95,13 @@ public sealed class UpdateStager
                     File.Delete(inbound);
                     return (false, "The package SHA-256 did not match the manifest.");
                 }
+            }
+
+            if (_publicKeyPem is not null
+                && !Signing.Verify(Signing.UpdateStatement(version ?? string.Empty, actual), args.Get("signature") ?? string.Empty, _publicKeyPem))
+            {
+                File.Delete(inbound);
+                return (false, "The package signature is not valid for its version and SHA-256.");
             }
 
             var staged = Path.Combine(_directory, $"update-{Guid.NewGuid():N}.msi");
