@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using CalvoVan.Diagnostics.Throughput;
 
 namespace CalvoVan.Tests.Diagnostics;
@@ -22,6 +23,23 @@ public class ThroughputTests
         Assert.Equal("El servidor rechazó la medición (autenticación inválida o cliente duplicado).", refused.Message);
         Assert.True(SpinWait.SpinUntil(() => server.RejectedAuth == 1, 10_000));
         Assert.Throws<ArgumentException>(() => new ThroughputServer(IPAddress.Loopback, 0, "short"));
+
+        // A server that takes the upload but never reports its count: the measurement ends when cancelled.
+        using var stalling = new TcpListener(IPAddress.Loopback, 0);
+        stalling.Start();
+        _ = Task.Run(async () =>
+        {
+            using var peer = await stalling.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            await stream.ReadExactlyAsync(new byte[58]);
+            await stream.WriteAsync(new byte[] { 1 });
+            await stream.CopyToAsync(Stream.Null);
+            await Task.Delay(60_000);
+        });
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        var stalled = await ThroughputClient.RunAsync("127.0.0.1", ((IPEndPoint)stalling.LocalEndpoint).Port, "pair-secret",
+            ThroughputDirection.Upload, 1, cancel.Token).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("La medición se canceló.", stalled.Message);
     }
 
     [Fact]

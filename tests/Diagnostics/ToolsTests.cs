@@ -10,6 +10,7 @@ using CalvoVan.Diagnostics.Mtu;
 using CalvoVan.Diagnostics.Ping;
 using CalvoVan.Diagnostics.Tls;
 using CalvoVan.Diagnostics.Tools;
+using CalvoVan.Diagnostics.Traceroute;
 using CalvoVan.Diagnostics.Vpn;
 using CalvoVan.Stubs.Probes;
 
@@ -62,6 +63,8 @@ public class ToolsTests
         Assert.Equal(IPAddress.Parse("192.0.2.255"), WakeOnLan.BroadcastOf(IPAddress.Parse("192.0.2.20"), IPAddress.Parse("255.255.255.0")));
 
         Assert.Equal("PING_HOST_UNRESOLVED", (await new PingService().RunAsync(new PingOptionsRequest("0.0.0.0"))).Error.Code);
+        Assert.Equal("TRACEROUTE_CANCELLED", (await new TracerouteService().RunAsync(new TracerouteOptionsRequest("127.0.0.1"), new CancellationToken(true))).Error.Code);
+        Assert.Equal("MTU_NO_REPLY", (await new MtuDiagnosticService().CheckAsync("127.0.0.1", 65501, 65535)).Error.Code); // no probe this large is answered
 
         var transaction = new byte[12];
         var request = StunClient.BuildRequest(transaction);

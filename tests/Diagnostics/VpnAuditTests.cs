@@ -23,17 +23,17 @@ public class VpnAuditTests
         var tunnelExit = IPAddress.Parse("127.0.0.2");
         var timeout = TimeSpan.FromSeconds(10);
 
-        Task<VpnReport> Audit(IPAddress physicalLocal) => new VpnChecker(
+        Task<VpnReport> Audit(IPAddress physicalLocal, IPAddress? publicV6 = null) => new VpnChecker(
             [
                 new("Ethernet", false, true, false, [physicalLocal], [], [IPAddress.Parse("127.0.0.153")], true),
-                new("wg0", true, true, false, [IPAddress.Parse("10.8.0.2")], [], [], false)
+                new("wg0", true, true, false, [IPAddress.Parse("10.8.0.2")], [IPAddress.Parse("fe80::2")], [], false)
             ],
             RouteReader.Parse(Routes),
             async (local, ct) => (await StunClient.QueryAsync(stunServer, local, timeout, ct))?.Address,
             async (server, local, ct) => (await MiniDns.QueryAsync(server, "whoami.test", local, timeout, ct)).FirstOrDefault(),
             async (family, ct) => family == AddressFamily.InterNetwork
                 ? (await StunClient.QueryAsync(stunServer, tunnelExit, timeout, ct))?.Address
-                : null).RunAsync();
+                : publicV6).RunAsync();
 
         var leaking = await Audit(IPAddress.Loopback);
         Assert.Equal(["wg0"], leaking.VpnAdapters);
@@ -46,6 +46,10 @@ public class VpnAuditTests
         var sealedTunnel = await Audit(tunnelExit);
         Assert.False(sealedTunnel.HasLeak);
         Assert.Contains(sealedTunnel.Findings, f => f is { Test: "DNS", Status: FindingStatus.Pass });
+
+        // The tunnel's link-local IPv6 address carries no IPv6: a public IPv6 address seen outside it is a leak.
+        var v6Outside = await Audit(tunnelExit, IPAddress.Parse("2001:db8::5"));
+        Assert.Contains(v6Outside.Findings, f => f is { Test: "IPv6", Status: FindingStatus.Fail } && f.Title.Contains("2001:db8::5"));
     }
 
     [Fact]

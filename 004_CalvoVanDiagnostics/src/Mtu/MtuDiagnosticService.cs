@@ -38,7 +38,7 @@ public sealed class MtuDiagnosticService
         using var ping = new global::System.Net.NetworkInformation.Ping();
         var low = minimumPayload;
         var high = maximumPayload;
-        var best = minimumPayload;
+        int? best = null;
 
         while (low <= high)
         {
@@ -61,6 +61,10 @@ public sealed class MtuDiagnosticService
                     high = candidate - 1;
                 }
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return Result<MtuDiagnosticResult>.Failure("MTU_CANCELLED", "The MTU check was cancelled.");
+            }
 #pragma warning disable CA1031
             catch (Exception)
 #pragma warning restore CA1031
@@ -69,11 +73,14 @@ public sealed class MtuDiagnosticService
             }
         }
 
+        if (best is null)
+            return Result<MtuDiagnosticResult>.Failure("MTU_NO_REPLY", $"{target} answered none of the probes.");
+
         return Result<MtuDiagnosticResult>.Success(new MtuDiagnosticResult
         {
             Target = target,
-            MaximumPayloadBytes = best,
-            EstimatedMtu = best + 28
+            MaximumPayloadBytes = best.Value,
+            EstimatedMtu = best.Value + 28
         });
     }
 }

@@ -58,7 +58,7 @@ public sealed class PingService : ICollector<PingResult>
         var times = successful.Select(r => (double)r.RoundTripMs).OrderBy(t => t).ToList();
         var average = times.Count > 0 ? times.Average() : (double?)null;
         var jitter = times.Count > 1
-            ? times.Zip(times.Skip(1), static (a, b) => Math.Abs(b - a)).Average()
+            ? successful.Zip(successful.Skip(1), static (a, b) => (double)Math.Abs(b.RoundTripMs - a.RoundTripMs)).Average()
             : (double?)null;
 
         var result = new PingResult
@@ -70,8 +70,8 @@ public sealed class PingService : ICollector<PingResult>
             LossPercent = replies.Count == 0
                 ? 100d
                 : (replies.Count - successful.Count) * 100d / replies.Count,
-            MinMs = times.FirstOrDefault(),
-            MaxMs = times.LastOrDefault(),
+            MinMs = times.Count > 0 ? times[0] : null,
+            MaxMs = times.Count > 0 ? times[^1] : null,
             AvgMs = average,
             JitterMs = jitter,
             Replies = replies

@@ -74,7 +74,7 @@ public static class ThroughputClient
 
                 // Lee el total confirmado por el servidor antes de cerrar.
                 var reply = new byte[8];
-                await stream.ReadExactlyAsync(reply, CancellationToken.None).ConfigureAwait(false);
+                await stream.ReadExactlyAsync(reply, linkedCts.Token).ConfigureAwait(false);
                 bytes = BinaryPrimitives.ReadInt64BigEndian(reply);
                 if (bytes == 0)
                 {

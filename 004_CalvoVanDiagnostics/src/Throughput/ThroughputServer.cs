@@ -18,6 +18,8 @@ public sealed class ThroughputServer : IDisposable
     private readonly SemaphoreSlim _slots;
     private readonly CancellationTokenSource _cts = new();
     private Task? _loop;
+    private int _rejectedBusy;
+    private int _rejectedAuth;
 
     public ThroughputServer(IPAddress address, int port, string secret, int maxParallel = 2)
     {
@@ -34,10 +36,10 @@ public sealed class ThroughputServer : IDisposable
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>Cantidad de conexiones rechazadas por superar el límite (visible para pruebas).</summary>
-    public int RejectedBusy { get; private set; }
+    public int RejectedBusy => _rejectedBusy;
 
     /// <summary>Cantidad de conexiones rechazadas por falta de autenticación.</summary>
-    public int RejectedAuth { get; private set; }
+    public int RejectedAuth => _rejectedAuth;
 
     public void Start()
     {
@@ -72,7 +74,7 @@ public sealed class ThroughputServer : IDisposable
                 await stream.ReadExactlyAsync(header, _cts.Token).ConfigureAwait(false);
                 if (!header.AsSpan(0, Magic.Length).SequenceEqual(Magic))
                 {
-                    RejectedAuth++;
+                    Interlocked.Increment(ref _rejectedAuth);
                     await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
@@ -83,21 +85,21 @@ public sealed class ThroughputServer : IDisposable
                 var expected = Mac(nonce, direction, seconds);
                 if (!CryptographicOperations.FixedTimeEquals(expected, header.AsSpan(Magic.Length + 5 + 16)))
                 {
-                    RejectedAuth++;
+                    Interlocked.Increment(ref _rejectedAuth);
                     await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
 
                 if (seconds is < 1 or > MaxSeconds || direction is not (0 or 1))
                 {
-                    RejectedAuth++;
+                    Interlocked.Increment(ref _rejectedAuth);
                     await RefuseAsync(stream).ConfigureAwait(false);
                     return;
                 }
 
                 if (!await _slots.WaitAsync(0).ConfigureAwait(false))
                 {
-                    RejectedBusy++;
+                    Interlocked.Increment(ref _rejectedBusy);
                     await RefuseAsync(stream).ConfigureAwait(false);
                     return; // demasiadas mediciones simultáneas
                 }

@@ -37,7 +37,7 @@ public sealed class TracerouteService : ICollector<TracerouteResult>
             for (var probe = 0; probe < request.ProbesPerHop; probe++)
             {
                 if (cancellationToken.IsCancellationRequested)
-                    break;
+                    return Result<TracerouteResult>.Failure("TRACEROUTE_CANCELLED", "The trace was cancelled.");
                 try
                 {
                     var reply = await ping

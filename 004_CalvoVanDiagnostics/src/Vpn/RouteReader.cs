@@ -57,6 +57,7 @@ public static class RouteReader
         };
 
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start PowerShell.");
+        using var stop = cancellationToken.Register(process.Kill);
         var output = await process.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
         await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
 

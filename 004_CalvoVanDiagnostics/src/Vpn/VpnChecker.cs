@@ -109,7 +109,7 @@ public sealed class VpnChecker
             var exit6 = await publicAddress(AddressFamily.InterNetworkV6, cancellationToken).ConfigureAwait(false);
             if (exit6 is not null)
             {
-                var vpnHasV6 = vpn.Any(v => v.Ipv6.Count > 0);
+                var vpnHasV6 = vpn.Any(v => v.Ipv6.Any(a => !a.IsIPv6LinkLocal));
                 if (!vpnHasV6)
                 {
                     findings.Add(new LeakFinding("IPv6", FindingStatus.Fail,
