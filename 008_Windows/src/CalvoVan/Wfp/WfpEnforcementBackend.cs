@@ -77,6 +77,8 @@ public sealed class WfpEnforcementBackend : IEnforcementBackend, IDisposable
                 }
                 catch (Exception e) when (e is WfpException or InvalidOperationException)
                 {
+                    _subscription?.Dispose();
+                    _subscription = null;
                     _session?.Dispose();
                     _session = null;
                     return new EnforcementResult(false, false, 0, compiled.Warnings, preview, e.Message);
