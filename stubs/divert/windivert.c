@@ -11,6 +11,7 @@
 #include <arpa/inet.h>
 #include <ctype.h>
 #include <errno.h>
+#include <linux/filter.h>
 #include <linux/if_packet.h>
 #include <net/ethernet.h>
 #include <net/if_arp.h>
@@ -141,6 +142,21 @@ intptr_t WinDivertOpen(const char *filter, int layer, int16_t priority, uint64_t
     if (fd < 0) return -1;
     struct timeval wait = { 0, 200000 }; /* lets WinDivertShutdown end a waiting receive */
     setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &wait, sizeof wait);
+    /* The driver filters before it queues; here every packet of the machine is queued, so a
+       large queue, with loopback's inbound duplicates left in the kernel, keeps bulk traffic
+       elsewhere from crowding out the matching packets. */
+    int queue = 64 << 20;
+    if (setsockopt(fd, SOL_SOCKET, SO_RCVBUFFORCE, &queue, sizeof queue)) setsockopt(fd, SOL_SOCKET, SO_RCVBUF, &queue, sizeof queue);
+    struct sock_filter code[] = {
+        BPF_STMT(BPF_LD | BPF_B | BPF_ABS, SKF_AD_OFF + SKF_AD_PKTTYPE),
+        BPF_JUMP(BPF_JMP | BPF_JEQ | BPF_K, PACKET_OUTGOING, 2, 0),
+        BPF_STMT(BPF_LD | BPF_H | BPF_ABS, SKF_AD_OFF + SKF_AD_HATYPE),
+        BPF_JUMP(BPF_JMP | BPF_JEQ | BPF_K, ARPHRD_LOOPBACK, 1, 0),
+        BPF_STMT(BPF_RET | BPF_K, 0xFFFFFFFF),
+        BPF_STMT(BPF_RET | BPF_K, 0),
+    };
+    struct sock_fprog program = { sizeof code / sizeof *code, code };
+    setsockopt(fd, SOL_SOCKET, SO_ATTACH_FILTER, &program, sizeof program);
     divert_handle *h = calloc(1, sizeof *h);
     h->fd = fd;
     h->filter = strdup(filter);
