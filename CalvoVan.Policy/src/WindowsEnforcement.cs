@@ -84,8 +84,8 @@ public sealed class WindowsEnforcement(PlanKinds plans = PlanKinds.All, string p
     /// <inheritdoc />
     public async Task<EnforcementResult> UndoAsync(CancellationToken cancellationToken = default)
     {
-        var kinds = new[] { PlanKinds.Firewall, PlanKinds.Qos }.Where(k => plans.HasFlag(k)).Select(Remove).ToList();
-        var error = await RunAsync(kinds, cancellationToken).ConfigureAwait(false);
+        var commands = new[] { PlanKinds.Firewall, PlanKinds.Qos }.Where(k => plans.HasFlag(k)).Select(Remove).ToList();
+        var error = await RunAsync(commands, cancellationToken).ConfigureAwait(false);
         return new EnforcementResult(error is null, false, 0, [], string.Empty, error);
     }
 
