@@ -218,11 +218,10 @@ public sealed class NetworkDoctor : ICollector<DoctorResult>
             // Creates a new client for each run with a 6-second timeout. A timeout, a connection
             // error or caller cancellation all throw and are recorded in the catch as a Fail step.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
-            var response = await http.GetAsync(_probes.HttpsUrl, ct).ConfigureAwait(false);
-            using var httpsResponse = response;
+            using var response = await http.GetAsync(_probes.HttpsUrl, ct).ConfigureAwait(false);
             // Any 2xx or 3xx code passes: the expected 204 passes, while 404 or 500 fails.
-            var ok = (int)httpsResponse.StatusCode is >= 200 and < 400;
-            steps.Add(new DoctorStep(9, "HTTPS", ok ? DoctorStepStatus.Pass : DoctorStepStatus.Fail, $"Response {httpsResponse.StatusCode}"));
+            var ok = (int)response.StatusCode is >= 200 and < 400;
+            steps.Add(new DoctorStep(9, "HTTPS", ok ? DoctorStepStatus.Pass : DoctorStepStatus.Fail, $"Response {response.StatusCode}"));
             return ok ? DoctorStepStatus.Pass : DoctorStepStatus.Fail;
         }
         catch (Exception ex)
