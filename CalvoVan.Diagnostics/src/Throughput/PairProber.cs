@@ -60,14 +60,11 @@ public static class PairVerdict
         IReadOnlyDictionary<string, DateTimeOffset> lastRun,
         DateTimeOffset now)
     {
-        var due = new List<PeerSpec>();
-
-        due.AddRange(
-            peers.Where(peer =>
+        return peers.Where(peer =>
                 peer.Name.Length > 0 && peer.Host.Length > 0
                 && (!lastRun.TryGetValue(peer.Name, out var last)
-                    || now - last >= TimeSpan.FromMinutes(Math.Max(1, peer.IntervalMinutes)))));
-
-        return due.AsReadOnly();
+                    || now - last >= TimeSpan.FromMinutes(Math.Max(1, peer.IntervalMinutes))))
+            .ToList()
+            .AsReadOnly();
     }
 }

@@ -34,15 +34,13 @@ public static class RouteAnalysis
     /// </summary>
     public static IReadOnlyList<string> SpecificPrefixes(IReadOnlyList<RouteEntry> routes, string adapter, bool ipv6)
     {
-        var exceptions = new List<string>();
-        exceptions.AddRange(routes
+        return routes
             .Where(r => r.IsIpv6 == ipv6 && string.Equals(r.InterfaceAlias, adapter, StringComparison.OrdinalIgnoreCase))
             .Select(r => r.Prefix)
             .Where(p => !p.EndsWith("/0") && !p.EndsWith("/1") && !p.EndsWith("/32") && !p.EndsWith("/128")
                         && !p.StartsWith("224.") && !p.StartsWith("ff") && !p.StartsWith("fe80"))
             .Distinct()
-            .Take(12));
-
-        return exceptions;
+            .Take(12)
+            .ToList();
     }
 }

@@ -191,9 +191,7 @@ public sealed class VpnChecker
             findings.Add(new LeakFinding("WebRTC", FindingStatus.Pass, "No real address was exposed by a STUN request."));
         }
 
-        var vpnNamesList = new List<string>();
-        vpnNamesList.AddRange(vpn.Select(v => v.Name));
-        return new VpnReport(vpnNamesList, exit, findings);
+        return new VpnReport(vpn.Select(v => v.Name).ToList(), exit, findings);
     }
 
     private static bool IsGlobalV6(IPAddress address) =>
