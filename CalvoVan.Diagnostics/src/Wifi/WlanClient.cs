@@ -148,8 +148,8 @@ public static class WlanClient
                 int khz = Marshal.ReadInt32(entry + 92);
 
                 var security = securityBySsid.TryGetValue(ssid, out var s)
-                    ? (Security: (bool?)s.privacy, s.authentication, s.cipher)
-                    : (Security: null, "Unknown", "Unknown");
+                    ? (Privacy: (bool?)s.privacy, s.authentication, s.cipher)
+                    : (Privacy: null, "Unknown", "Unknown");
 
                 result.Add(new AccessPoint(
                     ssid,
@@ -159,7 +159,7 @@ public static class WlanClient
                     khz,
                     connectedBssid is not null
                         && string.Equals(bssid, connectedBssid, StringComparison.OrdinalIgnoreCase),
-                    security.Security,
+                    security.Privacy,
                     security.authentication,
                     security.cipher));
             }
