@@ -19,14 +19,14 @@ public sealed class DnsLookupService : ICollector<DnsLookupResult>
         var entries = new List<DnsLookupEntry>();
         try
         {
-            var addresses = await System.Net.Dns.GetHostEntryAsync(host, cancellationToken).ConfigureAwait(false);
-            foreach (var address in addresses.AddressList)
+            var hostEntry = await System.Net.Dns.GetHostEntryAsync(host, cancellationToken).ConfigureAwait(false);
+            foreach (var address in hostEntry.AddressList)
             {
                 // IPv6 addresses become Aaaa and every other family is labelled A. Name holds the
                 // host name returned by the resolver, which may differ from the queried host.
                 entries.Add(new DnsLookupEntry(
                     address.AddressFamily == AddressFamily.InterNetworkV6 ? DnsRecordType.Aaaa : DnsRecordType.A,
-                    addresses.HostName,
+                    hostEntry.HostName,
                     address.ToString()));
             }
         }
