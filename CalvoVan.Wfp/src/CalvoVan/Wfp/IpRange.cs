@@ -74,7 +74,7 @@ public readonly record struct IpRange(UInt128 From, UInt128 To, Boolean IsV6)
         var bytes = new Byte[length];
         for (var index = length - 1; index >= 0; index--)
         {
-            bytes[index] = (Byte)(value & (Byte)0xff);
+            bytes[index] = (Byte)(value & 0xff);
             value >>= 8;
         }
 
