@@ -80,7 +80,7 @@ public static class NetworkRanges
             var flagsBytes = new byte[16];
             flagsBytes[0] = 0xff;
             flagsBytes[1] = (byte)(flags << 4);
-            var start = new IpRange(IpRange.ToNumber(new IPAddress(flagsBytes)), 0, true).From;
+            var start = IpRange.ToNumber(new IPAddress(flagsBytes));
             flagsBytes[1] = (byte)((flags << 4) | 2);
             // OR-ing in the low 112 bits sets every bit after the first 16, which is the part that
             // follows the flags and scope.
