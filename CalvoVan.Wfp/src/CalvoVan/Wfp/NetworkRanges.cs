@@ -36,7 +36,7 @@ public static class NetworkRanges
     /// <summary>The rest of this family: every address outside <see cref="Lan"/>.</summary>
     public static IReadOnlyList<IpRange> Internet(bool v6)
     {
-        // ulong arithmetic breaks at the top of the IPv6 space: "beyond the end" is 2^128,
+        // UInt128 arithmetic breaks at the top of the IPv6 space: "beyond the end" is 2^128,
         // which does not fit, and an unguarded increment past it wraps to the bottom.
         UInt128 end = v6 ? UInt128.MaxValue : uint.MaxValue;
         var result = new List<IpRange>();
