@@ -180,7 +180,7 @@ public static class WfpRuleCompiler
         var parts = new List<string>();
         // The filter keeps only enabled child rules that carry an AppId, which is why AppId!.Value
         // below always has a value.
-        foreach (var rule in snapshot.Rules.Where(r => r.Enabled && r.ApplyToChildren && !r.AppId.HasValue is false))
+        foreach (var rule in snapshot.Rules.Where(r => r.Enabled && r.ApplyToChildren && r.AppId.HasValue))
         {
             var app = snapshot.FindApp(rule.AppId!.Value);
             // Unknown and too-broad applications contribute nothing, just as Compile covers no
