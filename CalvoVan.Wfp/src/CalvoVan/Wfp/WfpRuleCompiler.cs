@@ -165,7 +165,7 @@ public static class WfpRuleCompiler
         // Past 64 images only the first 64 are returned, in the order DescendantImages gave them.
         if (images.Count > 64)
         {
-            warnings.Add($"Rule {Short(rule.RuleId)}: {images.Count} child programs were found; only the first {64} are covered.");
+            warnings.Add($"Rule {Short(rule.RuleId)}: {images.Count} child programs were found; only the first 64 are covered.");
             return images.Take(64).ToArray();
         }
         return images;
