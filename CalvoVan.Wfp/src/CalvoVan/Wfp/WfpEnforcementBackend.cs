@@ -66,8 +66,8 @@ public sealed class WfpEnforcementBackend : IEnforcementBackend, IDisposable
                     if (_persistent)
                     {
                         using var session = _open(false);
-                        var r = session.Apply(compiled.Filters, persistent: true);
-                        return Success(compiled, preview, r);
+                        var result = session.Apply(compiled.Filters, persistent: true);
+                        return Success(compiled, preview, result);
                     }
 
                     _session ??= _open(true);
