@@ -3,7 +3,7 @@ using CalvoVan.Wfp;
 
 namespace CalvoVan.Examples;
 
-/// <summary>WFP rule compilation (J24): a one-rule policy from the user's input, compiled to the filters WFP would get.</summary>
+/// <summary>WFP rule compilation: a one-rule policy from the user's input, compiled to the filters WFP would get.</summary>
 public static class WfpExample
 {
     /// <summary>
