@@ -5,7 +5,7 @@ namespace CalvoVan.Core.Topology;
 /// <summary>One normalized event from any source, for the combined timeline.</summary>
 public sealed record InvestigationItem(
     System.DateTimeOffset TimeUtc,
-    string Source,     // topology | news | distops | forensic
+    string Source,     // timeline | alert | incident | audit
     string Kind,       // event type within the source
     string NodeId,     // empty when not node-specific
     string Severity,   // info | low | warning | medium | high | critical
