@@ -190,8 +190,7 @@ public partial class NetworkMapViewModel : ViewModelBase
             }
             else
             {
-                MapDot group = dot;
-                chosen = _graph.Edges.Where(e => "g:" + e.Group == group.Id);
+                chosen = _graph.Edges.Where(e => "g:" + e.Group == dot.Id);
             }
         }
         else
