@@ -18,7 +18,7 @@ public static class DiagnosticsExample
     /// <summary>Arguments: optionally a file of Get-NetRoute JSON for the VPN audit (a full tunnel by default).</summary>
     public static async Task RunAsync(string[] args)
     {
-        // this machine's adapters; the gateway ping, DNS, internet, public-address and HTTPS probes go to loopback.
+        // This machine's adapters; the gateway ping, DNS, internet, public-address and HTTPS probes go to loopback.
         using var web = ProbeServers.Http(out var site);
         var internet = new InternetStateService(new InternetStateOptions
         {
@@ -31,7 +31,7 @@ public static class DiagnosticsExample
             Console.WriteLine($"doctor {step.Order} {step.Name}: {step.Status} - {step.Details}");
         Console.WriteLine($"doctor: {run.Severity} - {run.Summary}");
 
-        // a physical adapter at 127.0.0.1 beside a tunnel that leaves at 127.0.0.2; loopback STUN and DNS answer
+        // A physical adapter at 127.0.0.1 beside a tunnel that leaves at 127.0.0.2; loopback STUN and DNS answer
         // with the address each request came from, so the physical path shows up as a leak.
         using var stun = ProbeServers.Stun(new IPEndPoint(IPAddress.Loopback, 0));
         using var resolver = ProbeServers.WhoAmIDns(new IPEndPoint(IPAddress.Parse("127.0.0.153"), 53));
@@ -57,7 +57,7 @@ public static class DiagnosticsExample
             Console.WriteLine($"vpn {finding.Test}: {finding.Status} - {finding.Title} {finding.Details}");
         Console.WriteLine($"vpn: leak {report.HasLeak}, exit {report.ExitAddress}");
 
-        // both directions over loopback, then a wrong secret, which the server refuses.
+        // Both directions over loopback, then a wrong secret, which the server refuses.
         using var server = new ThroughputServer(IPAddress.Loopback, 0, "example-secret");
         server.Start();
         var peer = new PeerSpec { Name = "loopback", Host = "127.0.0.1", ThroughputPort = server.Port, Secret = "example-secret", MinMbps = 100 };
@@ -69,7 +69,7 @@ public static class DiagnosticsExample
         var verdict = PairVerdict.Violations(peer, new PairMeasurement(peer.Name, 0.1, 0, up.Result, down.Result, null));
         Console.WriteLine($"pair verdict: {(verdict.Count == 0 ? "qualifies" : string.Join(", ", verdict))}");
 
-        // a scan of the example's own, the connected access point on crowded channel 1, and a walk with one roam.
+        // A scan of the example's own, the connected access point on crowded channel 1, and a walk with one roam.
         AccessPoint Ap(string bssid, int mhz, int rssi) => new("Office", bssid, rssi, 70, mhz * 1000, bssid == "a1", true, "WPA2-Personal", "AES (CCMP)");
         List<AccessPoint> scan = [Ap("a1", 2412, -45), Ap("b2", 2412, -50), Ap("c3", 2417, -60), Ap("d4", 2437, -85), Ap("e5", 5180, -55)];
         foreach (var score in WifiAnalysis.RankChannels(scan, WifiBand.Ghz24))

@@ -23,7 +23,7 @@ public static class ProxyExample
         var link = ulong.TryParse(list.ElementAtOrDefault(0), out var mbit) ? mbit * 1_000_000 : 100_000_000;
         var apps = (list.Count > 1 ? list.Skip(1) : ["/usr/bin/curl:High", "/usr/bin/apt:Low:2"]).Select(a => a.Split(':')).ToList();
 
-        // every application shares the link by priority, within its cap.
+        // Every application shares the link by priority, within its cap.
         var shaping = new ShapingRegistry();
         shaping.SetLinkCapacity(link, link);
         foreach (var app in apps)
@@ -40,7 +40,7 @@ public static class ProxyExample
         shaping.Release(apps[0][0]);
         Console.WriteLine($"after {apps[0][0]} closes: {string.Join(", ", apps.Skip(1).Select(a => $"{a[0]} {shaping.EffectiveRate(a[0]).Up / 1e6:0.###} Mbit/s"))}");
 
-        // the first application is routed through --via; this machine's adapters decide.
+        // The first application is routed through --via; this machine's adapters decide.
         var interfaces = NetworkInterface.GetAllNetworkInterfaces();
         IReadOnlyList<AdapterState> adapters = interfaces.Select(n => new AdapterState(n.Name, n.Name,
             n.NetworkInterfaceType switch

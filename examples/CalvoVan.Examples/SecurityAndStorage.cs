@@ -22,21 +22,21 @@ public static class SecurityAndStorage
         string domain = args.ElementAtOrDefault(3) ?? "video.example";
         var now = DateTimeOffset.UtcNow;
 
-        // a throwaway key pair made here; no key ships with the product.
+        // A throwaway key pair made here; no key ships with the product.
         var (privatePem, publicPem) = Signing.GenerateKeyPair();
         var license = Licensing.Issue(new LicenseDocument(customer, 10, now, now.AddDays(days), ["capture"]), privatePem);
         Console.WriteLine($"licence today: {Licensing.Check(license, publicPem, now).Message}");
         Console.WriteLine($"licence in {days + 7} days: {Licensing.Check(license, publicPem, now.AddDays(days + 7)).State}");
         Console.WriteLine($"licence with another key: {Licensing.Check(license, Signing.GenerateKeyPair().PublicPem, now).State}");
 
-        // a session follows the directory's current role.
+        // A session follows the directory's current role.
         var sessions = new SessionStore();
         var user = new UserAccount("operator", "Operator", SecurityRole.NetworkAdmin);
         var token = sessions.Issue(user, now);
         Console.WriteLine($"session role now: {sessions.Validate(token, now, _ => user with { Role = SecurityRole.ReadOnly })?.Role}");
         Console.WriteLine($"session after 9 hours: {(sessions.Validate(token, now.AddHours(9)) is null ? "expired" : "valid")}");
 
-        // one policy against one flow.
+        // One policy against one flow.
         var flow = new Flow
         {
             FlowId = Guid.NewGuid(), NodeId = Guid.NewGuid(), StartedAtUtc = now.AddMinutes(-5), EndedAtUtc = now,
@@ -50,7 +50,7 @@ public static class SecurityAndStorage
         };
         Console.WriteLine($"policy: {new PolicyEvaluator().Evaluate(policy, flow, now).Reason}");
 
-        // the flow history in a file database of its own.
+        // The flow history in a file database of its own.
         var path = Path.Combine(Path.GetTempPath(), $"calvovan-example-{Guid.NewGuid():N}.db");
         var database = new LocalDatabase(path);
         await database.InitializeAsync();
